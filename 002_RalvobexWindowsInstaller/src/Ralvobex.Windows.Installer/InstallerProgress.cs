@@ -1,0 +1,3 @@
+namespace Ralvobex.Windows.Installer;
+
+internal readonly record struct InstallerProgress(int Percent, string Message);

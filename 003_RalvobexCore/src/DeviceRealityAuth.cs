@@ -1,0 +1,3 @@
+namespace Ralvobex.Windows.Core;
+
+public sealed record DeviceRealityAuth(string Type, string Uuid);

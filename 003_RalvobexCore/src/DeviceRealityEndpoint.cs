@@ -1,0 +1,3 @@
+namespace Ralvobex.Windows.Core;
+
+public sealed record DeviceRealityEndpoint(string Host, int Port, string Transport);

@@ -1,0 +1,3 @@
+namespace Ralvobex.Windows.Core;
+
+public sealed record DeviceTransportProfiles(string Revision, string DefaultProfileId, DeviceTransportProfile[] Profiles);

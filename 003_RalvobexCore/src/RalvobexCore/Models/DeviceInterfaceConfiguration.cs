@@ -1,0 +1,6 @@
+namespace Ralvobex.Windows.Core;
+
+public sealed record DeviceInterfaceConfiguration(
+    string[] Addresses,
+    string[] DnsServers,
+    int Mtu);

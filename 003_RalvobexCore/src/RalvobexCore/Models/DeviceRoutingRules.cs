@@ -1,0 +1,5 @@
+namespace Ralvobex.Windows.Core;
+
+public sealed record DeviceRoutingRules(
+    string Revision,
+    string[] IncludedCIDRs);
