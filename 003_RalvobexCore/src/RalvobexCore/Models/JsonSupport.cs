@@ -85,3 +85,29 @@ public sealed class LenientRealityProfileConverter : JsonConverter<DeviceReality
         JsonSerializer.Serialize(writer, value, options);
     }
 }
+
+public sealed class LenientServerNodesConverter : JsonConverter<DeviceServerNodes?>
+{
+    public override DeviceServerNodes? Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+    {
+        if (reader.TokenType == JsonTokenType.Null)
+        {
+            return null;
+        }
+
+        using var document = JsonDocument.ParseValue(ref reader);
+        try
+        {
+            return JsonSerializer.Deserialize<DeviceServerNodes>(document.RootElement.GetRawText(), options);
+        }
+        catch (JsonException)
+        {
+            return null;
+        }
+    }
+
+    public override void Write(Utf8JsonWriter writer, DeviceServerNodes? value, JsonSerializerOptions options)
+    {
+        JsonSerializer.Serialize(writer, value, options);
+    }
+}

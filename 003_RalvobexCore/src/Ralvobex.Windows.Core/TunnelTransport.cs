@@ -1,0 +1,16 @@
+namespace Ralvobex.Windows.Core;
+
+public enum TunnelTransport
+{
+    WireGuard,
+    AmneziaWg,
+    AmneziaWG2 = AmneziaWg,
+    Mieru,
+    Reality,
+}
+
+public enum ProxyMode
+{
+    Global,
+    Lightweight,
+}

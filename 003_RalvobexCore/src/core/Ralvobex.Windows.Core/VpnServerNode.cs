@@ -1,0 +1,8 @@
+namespace Ralvobex.Windows.Core;
+
+public sealed record VpnServerNode(
+    string Id,
+    string DisplayName,
+    string City,
+    string CountryCode,
+    bool IsDefault);
