@@ -1,0 +1,5 @@
+namespace Ralvobex.Windows.Client;
+
+public partial class App : System.Windows.Application
+{
+}
