@@ -227,7 +227,7 @@ internal sealed partial class TunnelBrokerService : ServiceBase
             "wireguard" => ValidateConfiguration(
                 request.Configuration,
                 "wireguard",
-                "api.vpn-gateway.example:443",
+                "api.tunnel-gateway.example:443",
                 WireGuardTunnelName,
                 WireGuardServiceName,
                 request.ConfigurationRevision,

@@ -12,7 +12,6 @@ using System.ServiceProcess;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.Json.Serialization.Metadata;
-using Ralvobex.Core;
 using Ralvobex.Windows.Core;
 using Microsoft.Win32;
 
@@ -20,20 +19,6 @@ namespace Ralvobex.Windows.TunnelService;
 
 internal sealed partial class TunnelBrokerService : ServiceBase
 {
-    private sealed partial record LightweightRuntimeHealth(
-        DateTimeOffset? LatestHandshakeAt,
-        ulong ReceivedBytes,
-        ulong SentBytes,
-        ulong MatchedQueries,
-        ulong DirectQueries,
-        ulong UnmappedDrops,
-        int FakeMappings,
-        int FlowMappings,
-        int Aliases,
-        int DirectDnsCache,
-        int DirectDnsInFlight,
-        long WorkingSetBytes);
-
     private interface ITcpTunnelRuntime
     {
         string InterfaceName { get; set; }

@@ -13,34 +13,6 @@ namespace Ralvobex.Windows.TunnelService;
 
 internal sealed partial class TunnelBrokerService : ServiceBase
 {
-    private sealed record BrokerRuntimeHealth(
-        string State,
-        string Transport,
-        string ProxyMode,
-        DateTimeOffset? SessionStartedAt,
-        DateTimeOffset? LatestHandshakeAt,
-        ulong ReceivedBytes,
-        ulong SentBytes,
-        bool Healthy,
-        string ConfigurationRevision,
-        string ProfileRevision,
-        ulong MatchedQueries,
-        ulong DirectQueries,
-        ulong UnmappedDrops,
-        int FakeMappings,
-        int FlowMappings,
-        int Aliases,
-        int DirectDnsCache,
-        int DirectDnsInFlight,
-        long WorkingSetBytes,
-        ulong MieruAccepted = 0,
-        ulong MieruDialSuccess = 0,
-        ulong MieruDialFailure = 0,
-        ulong MieruProxyDecisions = 0,
-        ulong MieruDirectDecisions = 0)
-    {
-    }
-
     private sealed record TunnelSpecification(
         string Transport,
         string TunnelName,
@@ -52,11 +24,11 @@ internal sealed partial class TunnelBrokerService : ServiceBase
         AwgDiagnosticProfile AwgDiagnostics,
         string ProxyMode,
         string[] LightweightKeywords,
-        string InterfaceAddress,
+        string Address,
         string DnsAddress,
         int Mtu);
 
-    private sealed record AwgDiagnosticProfile(
+    private sealed partial record AwgDiagnosticProfile(
         string ProfileId,
         string Address,
         bool HasHeaderProtectionKey,
