@@ -66,8 +66,16 @@ namespace System.IO.Pipes
 
     internal static class NamedPipeServerStreamAcl
     {
+        // An instance that never accepts keeps the Unix socket listening between the broker's
+        // one-request instances, so that a client waits for the next instance as on Windows
+        // instead of being reset when the previous instance closes.
+        private static NamedPipeServerStream? listening;
+
         public static NamedPipeServerStream Create(string pipeName, PipeDirection direction, int maxNumberOfServerInstances,
-            PipeTransmissionMode transmissionMode, PipeOptions options, int inBufferSize, int outBufferSize, PipeSecurity? pipeSecurity) =>
-            new(pipeName, direction, maxNumberOfServerInstances, transmissionMode, options, inBufferSize, outBufferSize);
+            PipeTransmissionMode transmissionMode, PipeOptions options, int inBufferSize, int outBufferSize, PipeSecurity? pipeSecurity)
+        {
+            listening ??= new(pipeName, direction, NamedPipeServerStream.MaxAllowedServerInstances, transmissionMode, options, inBufferSize, outBufferSize);
+            return new(pipeName, direction, NamedPipeServerStream.MaxAllowedServerInstances, transmissionMode, options, inBufferSize, outBufferSize);
+        }
     }
 }
