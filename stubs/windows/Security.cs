@@ -1,9 +1,10 @@
-// Stand-in for the Windows security types off Windows: SIDs checked for their form, WindowsIdentity
-// whose User is a SID made from the Unix user (S-1-22-1-uid), and pipe ACLs that are kept but not
-// enforced (the named pipe is a plain Unix socket); NamedPipeServerStreamAcl makes a plain named pipe.
-using System.Security.AccessControl;
-using System.Security.Principal;
-using Ralvobex.Windows.Core;
+// Stand-in for the Windows security types off Windows (broker and installer, also in the installer's
+// net48 build): SIDs checked for their form, WindowsIdentity whose User is a SID made from the Unix
+// user (S-1-22-1-uid).
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace System.Security.Principal
 {
@@ -17,7 +18,7 @@ namespace System.Security.Principal
     {
         public SecurityIdentifier(string sddlForm)
         {
-            if (!WindowsSidValidator.IsValid(sddlForm))
+            if (!Regex.IsMatch(sddlForm, "^S-1-[0-9]+(-[0-9]+)+$"))
             {
                 throw new ArgumentException("The SID is not valid.", nameof(sddlForm));
             }
@@ -37,45 +38,10 @@ namespace System.Security.Principal
     internal sealed class WindowsIdentity : IDisposable
     {
         public SecurityIdentifier User { get; } = new("S-1-22-1-" +
-            File.ReadLines("/proc/self/status").First(line => line.StartsWith("Uid:")).Split('\t', StringSplitOptions.RemoveEmptyEntries)[1]);
+            File.ReadLines("/proc/self/status").First(line => line.StartsWith("Uid:")).Split(new[] { '\t' }, StringSplitOptions.RemoveEmptyEntries)[1]);
 
         public static WindowsIdentity GetCurrent() => new();
 
         public void Dispose() { }
-    }
-}
-
-namespace System.IO.Pipes
-{
-    internal enum PipeAccessRights
-    {
-        ReadWrite = 0x2019f,
-        FullControl = 0x1f019f,
-    }
-
-    internal sealed record PipeAccessRule(SecurityIdentifier Identity, PipeAccessRights Rights, AccessControlType Type);
-
-    internal sealed class PipeSecurity
-    {
-        public List<PipeAccessRule> Rules { get; } = [];
-
-        public void SetAccessRuleProtection(bool isProtected, bool preserveInheritance) { }
-
-        public void AddAccessRule(PipeAccessRule rule) => Rules.Add(rule);
-    }
-
-    internal static class NamedPipeServerStreamAcl
-    {
-        // An instance that never accepts keeps the Unix socket listening between the broker's
-        // one-request instances, so that a client waits for the next instance as on Windows
-        // instead of being reset when the previous instance closes.
-        private static NamedPipeServerStream? listening;
-
-        public static NamedPipeServerStream Create(string pipeName, PipeDirection direction, int maxNumberOfServerInstances,
-            PipeTransmissionMode transmissionMode, PipeOptions options, int inBufferSize, int outBufferSize, PipeSecurity? pipeSecurity)
-        {
-            listening ??= new(pipeName, direction, NamedPipeServerStream.MaxAllowedServerInstances, transmissionMode, options, inBufferSize, outBufferSize);
-            return new(pipeName, direction, NamedPipeServerStream.MaxAllowedServerInstances, transmissionMode, options, inBufferSize, outBufferSize);
-        }
     }
 }
