@@ -87,7 +87,7 @@ public sealed class MieruConfiguration
         try
         {
             return profile is { SchemaVersion: 1, Protocol: "mieru-3", Enabled: true, Auth.Type: "password" } &&
-                ProfileCanonical.ValidRevision(profile.ProfileRevision, CanonicalProfile(profile)) &&
+                ProfileCanonical.ValidRevision(profile.ProfileRevision, profile) &&
                 ProfileCanonical.ValidEndpoint(profile.Endpoint.Host, profile.Endpoint.Port, profile.Endpoint.Transport) &&
                 ProfileCanonical.ValidText(profile.Auth.Username, 64) && ProfileCanonical.ValidText(profile.Auth.Password, 128) &&
                 ProfileCanonical.ValidText(profile.Client.Implementation, 64) && ProfileCanonical.ValidText(profile.Client.MinimumVersion, 32) &&
@@ -146,7 +146,7 @@ public sealed class RealityConfiguration
         try
         {
             return profile is { SchemaVersion: 1, Protocol: "reality", Enabled: true } &&
-                ProfileCanonical.ValidRevision(profile.ProfileRevision, CanonicalProfile(profile)) &&
+                ProfileCanonical.ValidRevision(profile.ProfileRevision, profile) &&
                 ProfileCanonical.ValidEndpoint(profile.Endpoint.Host, profile.Endpoint.Port, profile.Endpoint.Transport) &&
                 ProfileCanonical.ValidText(profile.Tls.ServerName, 253) && !profile.Tls.ServerName.Any(char.IsWhiteSpace) &&
                 IsX25519PublicKey(profile.Tls.PublicKey) &&
@@ -180,20 +180,18 @@ public sealed class RealityConfiguration
 internal static class ProfileCanonical
 {
     private static readonly JsonSerializerOptions WebOptions = new(JsonSerializerDefaults.Web);
+    private static readonly JsonSerializerOptions HashOptions = new() { WriteIndented = false, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     public static SortedDictionary<string, object?> Canonical(object profile) =>
         (SortedDictionary<string, object?>)Convert(JsonSerializer.SerializeToElement(profile, profile.GetType(), WebOptions))!;
 
-    public static string Revision(SortedDictionary<string, object?> canonical)
+    public static bool ValidRevision(string revision, object profile)
     {
-        var withoutRevision = new SortedDictionary<string, object?>(canonical, StringComparer.Ordinal);
-        withoutRevision.Remove("profileRevision");
-        var encoded = JsonSerializer.Serialize(withoutRevision, new JsonSerializerOptions { WriteIndented = false, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
-        return "sha256:" + System.Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(encoded))).ToLowerInvariant();
+        var canonical = Canonical(profile);
+        canonical.Remove("profileRevision");
+        var encoded = JsonSerializer.Serialize(canonical, HashOptions);
+        return revision == "sha256:" + System.Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(encoded))).ToLowerInvariant();
     }
-
-    public static bool ValidRevision(string revision, object canonical) =>
-        revision is { Length: 71 } && revision == Revision((SortedDictionary<string, object?>)canonical);
 
     public static bool ValidEndpoint(string host, int port, string transport) =>
         TunnelConfiguration.IsTrustedNodeHost(host) && port is >= 1 and <= 65535 && transport == "TCP";
