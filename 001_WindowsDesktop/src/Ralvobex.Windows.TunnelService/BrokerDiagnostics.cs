@@ -20,7 +20,11 @@ internal static class BrokerDiagnostics
         Write("connect-started", ("transport", transport), ("proxyMode", proxyMode), ("keywords", keywordCount));
 
     public static void ConnectStartedRuntime(string proxyMode, int keywordCount, TimeSpan elapsed) =>
-        Write("connect-completed", ("proxyMode", proxyMode), ("keywords", keywordCount), ("elapsedMs", (long)elapsed.TotalMilliseconds));
+        Write(
+            "connect-completed",
+            ("proxyMode", proxyMode),
+            ("keywords", keywordCount),
+            ("elapsedMs", (long)elapsed.TotalMilliseconds));
 
     public static void Disconnected() => Write("disconnected");
 
@@ -31,24 +35,75 @@ internal static class BrokerDiagnostics
     public static void ConfigurationRejected(string transport, string reason) =>
         Write("configuration-rejected", ("transport", transport), ("reason", reason));
 
-    public static void AwgProfileSelected(string endpoint, string? profileId, string? profileRevision, string configurationRevision,
-        string proxyMode, string? address, int mtu, bool hasHeaderProtectionKey, int jc, int jmin, int jmax, int s1, int s2, int s3,
-        int s4, string? h1, string? h2, string? h3, string? h4, string? i1, string? i2, string? i3, string? i4, string? i5,
-        string runtime, string runtimeVersion) =>
-        Write("awg-profile", ("endpoint", endpoint), ("profileId", profileId), ("profileRevision", profileRevision),
-            ("configurationRevision", configurationRevision), ("proxyMode", proxyMode), ("address", address), ("mtu", mtu),
-            ("headerProtectionKey", hasHeaderProtectionKey), ("jc", jc), ("jmin", jmin), ("jmax", jmax), ("s", $"{s1}/{s2}/{s3}/{s4}"),
-            ("h", $"{h1}/{h2}/{h3}/{h4}"), ("iBytes", $"{i1?.Length}/{i2?.Length}/{i3?.Length}/{i4?.Length}/{i5?.Length}"),
-            ("runtime", runtime), ("runtimeVersion", runtimeVersion));
+    public static void AwgProfileSelected(
+        string endpoint,
+        string? profileId,
+        string? profileRevision,
+        string configurationRevision,
+        string proxyMode,
+        string? address,
+        int mtu,
+        bool hasHeaderProtectionKey,
+        int jc,
+        int jmin,
+        int jmax,
+        int s1,
+        int s2,
+        int s3,
+        int s4,
+        string? h1,
+        string? h2,
+        string? h3,
+        string? h4,
+        string? i1,
+        string? i2,
+        string? i3,
+        string? i4,
+        string? i5,
+        string runtime,
+        string runtimeVersion) =>
+        Write(
+            "awg-profile",
+            ("endpoint", endpoint),
+            ("profileId", profileId),
+            ("profileRevision", profileRevision),
+            ("configurationRevision", configurationRevision),
+            ("proxyMode", proxyMode),
+            ("address", address),
+            ("mtu", mtu),
+            ("headerProtectionKey", hasHeaderProtectionKey),
+            ("jc", jc),
+            ("jmin", jmin),
+            ("jmax", jmax),
+            ("s", $"{s1}/{s2}/{s3}/{s4}"),
+            ("h", $"{h1}/{h2}/{h3}/{h4}"),
+            ("iBytes", $"{i1?.Length}/{i2?.Length}/{i3?.Length}/{i4?.Length}/{i5?.Length}"),
+            ("runtime", runtime),
+            ("runtimeVersion", runtimeVersion));
 
     public static void ProxyStartupStage(string transport, string stage, string status, long elapsedMs) =>
-        Write("startup-stage", ("transport", transport), ("stage", stage), ("status", status), ("elapsedMs", elapsedMs));
+        Write(
+            "startup-stage",
+            ("transport", transport),
+            ("stage", stage),
+            ("status", status),
+            ("elapsedMs", elapsedMs));
 
     public static void ProxyProbeAttempt(string transport, int attempt, string result, long elapsedMs) =>
-        Write("probe-attempt", ("transport", transport), ("attempt", attempt), ("result", result), ("elapsedMs", elapsedMs));
+        Write(
+            "probe-attempt",
+            ("transport", transport),
+            ("attempt", attempt),
+            ("result", result),
+            ("elapsedMs", elapsedMs));
 
     public static void ProxyProbeFailed(string transport, string category, int attempts, long elapsedMs) =>
-        Write("probe-failed", ("transport", transport), ("category", category), ("attempts", attempts), ("elapsedMs", elapsedMs));
+        Write(
+            "probe-failed",
+            ("transport", transport),
+            ("category", category),
+            ("attempts", attempts),
+            ("elapsedMs", elapsedMs));
 
     public static void TcpPacketPath(string transport, ulong readPackets, ulong writePackets) =>
         Write("first-packets", ("transport", transport), ("read", readPackets), ("write", writePackets));
@@ -59,17 +114,25 @@ internal static class BrokerDiagnostics
         Write("health", ("state", state), ("transport", transport), ("proxyMode", proxyMode), ("healthy", healthy));
 
     public static void RuntimeStopped(string transport, ulong handedOffConnections, long handoffMicroseconds) =>
-        Write("runtime-stopped", ("transport", transport), ("connections", handedOffConnections), ("handoffUs", handoffMicroseconds));
+        Write(
+            "runtime-stopped",
+            ("transport", transport),
+            ("connections", handedOffConnections),
+            ("handoffUs", handoffMicroseconds));
 
     public static void BypassSkipped(string reason) => Write("endpoint-bypass-skipped", ("reason", reason));
 
     private static void Write(string eventName, params (string Name, object? Value)[] fields)
     {
-        var line = new StringBuilder(DateTimeOffset.UtcNow.ToString("O", CultureInfo.InvariantCulture)).Append(' ').Append(eventName);
+        var line = new StringBuilder(DateTimeOffset.UtcNow.ToString("O", CultureInfo.InvariantCulture))
+            .Append(' ')
+            .Append(eventName);
         foreach ((string name, object? value) in fields)
         {
             line.Append(' ').Append(name).Append('=')
-                .Append(Convert.ToString(value, CultureInfo.InvariantCulture)?.Select(character => char.IsControl(character) ? ' ' : character).ToArray());
+                .Append(Convert.ToString(value, CultureInfo.InvariantCulture)
+                    ?.Select(character => char.IsControl(character) ? ' ' : character)
+                    .ToArray());
         }
         var text = line.Length > MaximumLineLength ? line.ToString(0, MaximumLineLength) : line.ToString();
         try

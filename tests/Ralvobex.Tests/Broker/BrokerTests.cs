@@ -21,9 +21,10 @@ public sealed class BrokerProcess : IAsyncLifetime
         Directory.CreateDirectory(Path.Combine(ProgramData, "Broker"));
         var uid = File.ReadLines("/proc/self/status").First(line => line.StartsWith("Uid:")).Split('\t', StringSplitOptions.RemoveEmptyEntries)[1];
         File.WriteAllText(Path.Combine(ProgramData, "Broker", "authorized.sid"), "S-1-22-1-" + uid);
-        var directory = typeof(BrokerProcess).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(item => item.Key == "BrokerDirectory").Value!;
-        var start = new ProcessStartInfo("dotnet", [Path.Combine(directory, "RalvobexTunnelService.dll")]) { RedirectStandardOutput = true };
+        var metadata = typeof(BrokerProcess).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().ToDictionary(item => item.Key, item => item.Value!);
+        var start = new ProcessStartInfo("dotnet", [Path.Combine(metadata["BrokerDirectory"], "RalvobexTunnelService.dll")]) { RedirectStandardOutput = true };
         start.Environment["RALVOBEX_STUB_STATE"] = State;
+        start.Environment["PATH"] = metadata["StubsDirectory"] + Path.PathSeparator + start.Environment["PATH"];
         process = Process.Start(start)!;
         for (var attempt = 0; attempt < 100 && (await new WireGuardTunnelService().GetSnapshotAsync()).Status == TunnelRuntimeStatus.Unavailable; attempt++)
         {
@@ -113,6 +114,7 @@ public class BrokerTests(BrokerProcess broker)
 
         await ConnectedAsync(TunnelTransport.Mieru, ProxyMode.Global);
         Assert.Contains("\"ProxyServer\": \"127.0.0.1:", StateFile("registry.json"));
+        Assert.Contains("\"ProxyOverride\": \"api.shuttle-service.example;", StateFile("registry.json"));
         await tunnel.DisconnectAsync();
         Assert.DoesNotContain("ProxyServer", StateFile("registry.json"));
     }
@@ -132,6 +134,30 @@ public class BrokerTests(BrokerProcess broker)
 
         await ConnectedAsync(TunnelTransport.Reality, ProxyMode.Lightweight);
         Assert.Equal("198.19.0.1", StateFile("dns", "ralvobex-reality"));
+    }
+
+    [Fact]
+    public async Task ABypassRouteLeftBeforeTheConnectIsKeptAtDisconnect()
+    {
+        var reality = Reality() with { Endpoint = new DeviceRealityEndpoint("203.0.113.10", 443, "TCP") };
+        reality = reality with { ProfileRevision = Hash(RealityConfiguration.CanonicalProfile(reality)) };
+        var node = Node("tokyo", "东京");
+        node = node with { Protocols = node.Protocols with { Reality = reality } };
+        Directory.CreateDirectory(Path.Combine(broker.State, "routes"));
+        File.WriteAllText(Path.Combine(broker.State, "routes", "203.0.113.10_32"), "left by a crash");
+        File.WriteAllText(Path.Combine(broker.State, "runtime-interface"), "ralvobex-reality");
+        try
+        {
+            await tunnel.ConnectRealityAsync(RealityConfiguration.ValidateIfAvailable(Device(nodes: Nodes("tokyo", node)))!, ProxyMode.Global, [], [], CancellationToken.None);
+        }
+        finally
+        {
+            File.Delete(Path.Combine(broker.State, "runtime-interface"));
+        }
+        await ConnectedAsync(TunnelTransport.Reality, ProxyMode.Global);
+        await tunnel.DisconnectAsync();
+
+        Assert.Equal("left by a crash", StateFile("routes", "203.0.113.10_32"));
     }
 
     [Fact]

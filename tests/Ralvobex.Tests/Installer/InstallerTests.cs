@@ -13,7 +13,7 @@ public class InstallerTests
 
     public InstallerTests()
     {
-        var stubs = typeof(InstallerTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(item => item.Key == "BrokerDirectory").Value;
+        var stubs = typeof(InstallerTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(item => item.Key == "StubsDirectory").Value;
         if (!(Environment.GetEnvironmentVariable("PATH") ?? "").StartsWith(stubs!))
         {
             Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));

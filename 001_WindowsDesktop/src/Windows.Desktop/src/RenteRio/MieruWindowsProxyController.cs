@@ -9,7 +9,7 @@ namespace Ralvobex.Windows.TunnelService;
 internal static class MieruWindowsProxyController
 {
     private const string InternetSettingsPath = @"Software\Microsoft\Windows\CurrentVersion\Internet Settings";
-    private const string ProxyOverrideValue = "api.suiyuemarine.com;localhost;127.*;<local>";
+    private const string ProxyOverrideValue = "api.shuttle-service.example;localhost;127.*;<local>";
     private const uint WmSettingChange = 0x001A;
     private static readonly nint HwndBroadcast = new(0xffff);
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
