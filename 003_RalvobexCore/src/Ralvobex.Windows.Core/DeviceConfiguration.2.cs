@@ -411,7 +411,7 @@ public sealed class TunnelConfiguration
         return output;
     }
 
-    private static string HashCanonical(object value)
+    internal static string HashCanonical(object value)
     {
         var encoded = JsonSerializer.Serialize(value, new JsonSerializerOptions { WriteIndented = false, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
         return "sha256:" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(encoded))).ToLowerInvariant();

@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-using System.Text.Encodings.Web;
 using System.Text.Json;
 
 namespace Ralvobex.Windows.Core;
@@ -176,11 +174,10 @@ public sealed class RealityConfiguration
     }
 }
 
-/// <summary>Canonical forms and revisions of the TCP profiles, the way TunnelConfiguration hashes a profile.</summary>
+/// <summary>Canonical forms and revisions of the TCP profiles, hashed as TunnelConfiguration hashes a profile.</summary>
 internal static class ProfileCanonical
 {
     private static readonly JsonSerializerOptions WebOptions = new(JsonSerializerDefaults.Web);
-    private static readonly JsonSerializerOptions HashOptions = new() { WriteIndented = false, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     public static SortedDictionary<string, object?> Canonical(object profile) =>
         (SortedDictionary<string, object?>)Convert(JsonSerializer.SerializeToElement(profile, profile.GetType(), WebOptions))!;
@@ -189,8 +186,7 @@ internal static class ProfileCanonical
     {
         var canonical = Canonical(profile);
         canonical.Remove("profileRevision");
-        var encoded = JsonSerializer.Serialize(canonical, HashOptions);
-        return revision == "sha256:" + System.Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(encoded))).ToLowerInvariant();
+        return revision == TunnelConfiguration.HashCanonical(canonical);
     }
 
     public static bool ValidEndpoint(string host, int port, string transport) =>

@@ -84,15 +84,8 @@ internal sealed class WireGuardTunnelService
             configuration.ConfigurationRevision,
             configuration.Profile.ProfileRevision), proxyMode, cloudKeywords, userKeywords, cancellationToken);
 
-    public async Task DisconnectAsync(CancellationToken cancellationToken = default)
-    {
-        var response = await SendAsync(new BrokerRequest("disconnect"), cancellationToken)
-            ?? throw new InvalidOperationException("岁月穿梭后台服务未运行，请重新安装或重启电脑。");
-        if (!response.Success)
-        {
-            throw new InvalidOperationException(response.Error ?? "后台服务未能断开连接。");
-        }
-    }
+    public Task DisconnectAsync(CancellationToken cancellationToken = default) =>
+        SendOrThrowAsync(new BrokerRequest("disconnect"), "后台服务未能断开连接。", cancellationToken);
 
     public async Task<TunnelSnapshot> GetSnapshotAsync(CancellationToken cancellationToken = default)
     {
@@ -138,11 +131,16 @@ internal sealed class WireGuardTunnelService
         request = proxyMode == ProxyMode.Lightweight
             ? request with { ProxyMode = "lightweight", LightweightKeywords = LightweightDomainPolicy.EffectiveKeywords(cloudKeywords, userKeywords) }
             : request with { ProxyMode = "global", LightweightKeywords = [] };
+        await SendOrThrowAsync(request, "后台服务拒绝了连接请求。", cancellationToken);
+    }
+
+    private static async Task SendOrThrowAsync(BrokerRequest request, string refusal, CancellationToken cancellationToken)
+    {
         var response = await SendAsync(request, cancellationToken)
             ?? throw new InvalidOperationException("岁月穿梭后台服务未运行，请重新安装或重启电脑。");
         if (!response.Success)
         {
-            throw new InvalidOperationException(response.Error ?? "后台服务拒绝了连接请求。");
+            throw new InvalidOperationException(response.Error ?? refusal);
         }
     }
 
