@@ -90,6 +90,7 @@ internal static class Program
         var backup = target + ".previous";
         var hadPrevious = Directory.Exists(target);
         var serviceExisted = RunServiceControl(allowFailure: true, "query", BrokerServiceName) == 0;
+        var backedUp = false;
         try
         {
             if (Directory.Exists(backup))
@@ -100,6 +101,7 @@ internal static class Program
             {
                 Report(progress, 20, "正在备份现有客户端…");
                 Directory.Move(target, backup);
+                backedUp = true;
             }
             Report(progress, 35, "正在复制客户端、官方 VPN 运行时和安全连接服务…");
             CopyDirectory(payload, target);
@@ -129,20 +131,21 @@ internal static class Program
         catch (Exception exception)
         {
             Log("安装失败：" + exception);
-            Restore(target, backup, hadPrevious, serviceExisted);
+            Restore(target, backup, hadPrevious, backedUp, serviceExisted);
             throw;
         }
     }
 
-    private static void Restore(string target, string backup, bool hadPrevious, bool serviceExisted)
+    private static void Restore(string target, string backup, bool hadPrevious, bool backedUp, bool serviceExisted)
     {
         try
         {
-            if (Directory.Exists(target))
+            // 备份之前失败时，目标文件夹仍是原来的客户端，不能删除。
+            if (Directory.Exists(target) && (backedUp || !hadPrevious))
             {
                 Directory.Delete(target, recursive: true);
             }
-            if (hadPrevious && Directory.Exists(backup))
+            if (backedUp && Directory.Exists(backup))
             {
                 Directory.Move(backup, target);
             }

@@ -62,6 +62,19 @@ public class InstallerTests
     }
 
     [Fact]
+    public void FailedBackupKeepsThePreviousInstallation()
+    {
+        Install(target);
+        File.WriteAllText(Path.Combine(target, "Ralvobex", "previous.txt"), "kept");
+        File.WriteAllText(Path.Combine(target, "Ralvobex.previous"), "a file in the backup's place");
+
+        Assert.Throws<IOException>(() => Install(target));
+
+        Assert.Equal("kept", File.ReadAllText(Path.Combine(target, "Ralvobex", "previous.txt")));
+        Assert.Equal("running", File.ReadAllText(Path.Combine(state, "services", "RalvobexTunnelBroker")).Trim());
+    }
+
+    [Fact]
     public void RefusesAFolderInsideTheInstallersOwn()
     {
         var error = Assert.Throws<InvalidOperationException>(() => Install(Path.Combine(AppContext.BaseDirectory, "sub")));

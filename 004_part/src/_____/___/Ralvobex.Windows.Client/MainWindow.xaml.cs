@@ -1157,7 +1157,8 @@ public partial class MainWindow : Window
         await RefreshTunnelStatusAsync();
         if (connectedAt is not null && tunnelStatus == TunnelRuntimeStatus.Connected)
         {
-            SessionDurationText.Text = (DateTimeOffset.Now - connectedAt.Value).ToString(@"hh\:mm\:ss");
+            var elapsed = DateTimeOffset.Now - connectedAt.Value;
+            SessionDurationText.Text = $@"{(int)elapsed.TotalHours:00}:{elapsed:mm\:ss}";
         }
         else
         {
@@ -1445,6 +1446,10 @@ public partial class MainWindow : Window
                 : await updateCoordinator.CheckManuallyAsync(RunningVersion);
             if (result is null)
             {
+                if (!automatic)
+                {
+                    ShowMessage("暂时无法连接更新服务器，请稍后重试。", "检查更新失败");
+                }
                 return;
             }
             if (!result.UpdateAvailable)
@@ -1472,6 +1477,10 @@ public partial class MainWindow : Window
                     UseShellExecute = true
                 });
             }
+        }
+        catch (Exception exception) when (!automatic)
+        {
+            ShowMessage(exception.Message, "检查更新失败");
         }
         catch
         {
