@@ -60,7 +60,7 @@ public partial class MainWindow : Window
     private RealityConfiguration? realityConfiguration;
     private TunnelTransport transportPreference = TunnelTransport.Reality;
     private TunnelTransport? activeTransport;
-    private string selectedServerNodeId = "tokyo";
+    private string selectedServerNodeId = ServerNodeCatalog.LegacyDefaultNodeId;
     private IReadOnlyList<VpnServerNode> availableServerNodes = [];
     private (TunnelTransport Transport, long Revision)? queuedLatencyProbe;
     private long latencyProbeRevision;
@@ -489,7 +489,7 @@ public partial class MainWindow : Window
         proxyModePreference = await configurationStore.LoadProxyModePreferenceAsync();
         selectedServerNodeId =
             await configurationStore.LoadServerNodePreferenceAsync()
-            ?? "tokyo";
+            ?? ServerNodeCatalog.LegacyDefaultNodeId;
         lightweightUserKeywords = await configurationStore
             .LoadLightweightUserKeywordsAsync();
         UpdateProxyModeSelector();
@@ -1128,7 +1128,7 @@ public partial class MainWindow : Window
             amneziaConfiguration = null;
             mieruConfiguration = null;
             realityConfiguration = null;
-            selectedServerNodeId = "tokyo";
+            selectedServerNodeId = ServerNodeCatalog.LegacyDefaultNodeId;
             availableServerNodes = [];
             configurationSynchronizedThisSession = false;
             connectedAt = null;
@@ -1169,8 +1169,7 @@ public partial class MainWindow : Window
         if (DateTimeOffset.UtcNow - lastLatencyProbe >= TimeSpan.FromSeconds(30) && deviceConfiguration is not null)
         {
             lastLatencyProbe = DateTimeOffset.UtcNow;
-            var latencyTransport = activeTransport ?? transportPreference;
-            _ = MeasureLatencyAsync(latencyTransport);
+            _ = MeasureLatencyAsync(activeTransport ?? transportPreference);
         }
     }
 

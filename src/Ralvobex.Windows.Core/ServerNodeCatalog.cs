@@ -79,7 +79,7 @@ public static class ServerNodeCatalog
         }
 
         var hostText = LatencyProbeHost(configuration, node);
-        return hostText is null ? null : $"{EndpointHost(hostText)}:{29876}";
+        return hostText is null ? null : $"{EndpointHost(hostText)}:29876";
     }
 
     public static DeviceServerNodes? ValidatedServerNodes(DeviceConfiguration? configuration)

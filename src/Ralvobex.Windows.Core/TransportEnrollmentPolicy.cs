@@ -28,7 +28,7 @@ public static class TransportEnrollmentPolicy
         {
             foreach (var node in nodes.Nodes)
             {
-                if (node.Id != "tokyo")
+                if (node.Id != ServerNodeCatalog.LegacyDefaultNodeId)
                 {
                     AddIfValid(ids, "awg-" + node.Id + "-1");
                 }

@@ -559,7 +559,7 @@ internal sealed partial class TunnelBrokerService : ServiceBase
             return new ValidatedProxyMode("global", []);
         }
         if (value != "lightweight" || keywords is null
-            || keywords.Length is < 1 or > 128)
+            || keywords.Length is < 1 or > LightweightDomainPolicy.MaximumKeywords)
         {
             throw new InvalidOperationException("代理模式无效。");
         }
