@@ -39,7 +39,8 @@ public sealed record CloudProxyWhitelist(
             {
                 var normalized = LightweightDomainPolicy.NormalizeKeyword(keyword);
                 if (normalized is null || !normalized.Equals(keyword, StringComparison.Ordinal) || !merged.Add(normalized))
-                    return null; ordered.Add(normalized);
+                    return null;
+                ordered.Add(normalized);
             }
         }
         return ordered.Count > 0 ? ordered : null;

@@ -105,8 +105,7 @@ public sealed class WindowsSoftwareUpdateClient : IDisposable
     {
         try
         {
-            var requestUri = BuildRequestUri(current);
-            using var request = new HttpRequestMessage(HttpMethod.Get, requestUri);
+            using var request = new HttpRequestMessage(HttpMethod.Get, BuildRequestUri(current));
             request.Headers.CacheControl = new CacheControlHeaderValue
             {
                 NoCache = true,
@@ -204,11 +203,10 @@ public sealed class WindowsSoftwareUpdateClient : IDisposable
             Pair("currentVersion", current.Version),
             Pair("currentBuild", current.Build));
 
-        var builder = new UriBuilder(endpoint)
+        return new UriBuilder(endpoint)
         {
             Query = query,
-        };
-        return builder.Uri;
+        }.Uri;
     }
 
     private static string Pair(string name, string value) => $"{Uri.EscapeDataString(name)}={Uri.EscapeDataString(value)}";

@@ -42,20 +42,20 @@ internal sealed class InstallerForm : Form
         Font = new Font("Microsoft YaHei UI", 11F, FontStyle.Regular, GraphicsUnit.Point);
         Icon = Icon.ExtractAssociatedIcon(Environment.ProcessPath ?? string.Empty);
 
-        var navigation = new Panel
+        var header = new Panel
         {
             BackColor = SurfaceColor,
             Dock = DockStyle.Top,
             Height = 140,
         };
-        var iconPanel = new PictureBox
+        var iconPicture = new PictureBox
         {
             Location = new Point(40, 24),
             Size = new Size(92, 92),
             SizeMode = PictureBoxSizeMode.Zoom,
             Image = Icon?.ToBitmap(),
         };
-        navigation.Controls.Add(iconPanel);
+        header.Controls.Add(iconPicture);
         headingLabel = new Label
         {
             AutoSize = true,
@@ -64,7 +64,7 @@ internal sealed class InstallerForm : Form
             Location = new Point(154, 29),
             Text = "安装岁月穿梭",
         };
-        navigation.Controls.Add(headingLabel);
+        header.Controls.Add(headingLabel);
         var subtitle = new Label
         {
             AutoSize = true,
@@ -73,8 +73,8 @@ internal sealed class InstallerForm : Form
             Location = new Point(158, 88),
             Text = $"Windows {Program.PackageArchitectureLabel} · {Program.CurrentVersion}",
         };
-        navigation.Controls.Add(subtitle);
-        Controls.Add(navigation);
+        header.Controls.Add(subtitle);
+        Controls.Add(header);
 
         descriptionLabel = new Label
         {

@@ -326,8 +326,7 @@ internal sealed partial class TunnelBrokerService : ServiceBase
             }
             if (line.StartsWith("DIAGNOSTIC|", StringComparison.Ordinal))
             {
-                var detail = line["DIAGNOSTIC|".Length..];
-                BrokerDiagnostics.LightweightDetail(detail);
+                BrokerDiagnostics.LightweightDetail(line["DIAGNOSTIC|".Length..]);
                 return;
             }
 
