@@ -108,10 +108,17 @@ internal sealed partial class TunnelBrokerService : ServiceBase
             {
                 if (pipe.IsConnected)
                 {
-                    await WriteResponseAsync(
-                        pipe,
-                        new BrokerResponse(false, SafeMessage(exception), null),
-                        CancellationToken.None);
+                    try
+                    {
+                        await WriteResponseAsync(
+                            pipe,
+                            new BrokerResponse(false, SafeMessage(exception), null),
+                            CancellationToken.None);
+                    }
+                    catch (IOException)
+                    {
+                        // The client has gone before its refusal; keep serving the next one.
+                    }
                 }
             }
             finally

@@ -206,4 +206,27 @@ public class BrokerTests(BrokerProcess broker)
         }
         Assert.Equal(TunnelRuntimeStatus.Disconnected, (await tunnel.GetSnapshotAsync()).Status);
     }
+
+    [Fact]
+    public async Task ARefusalTheClientNoLongerWaitsForLeavesTheBrokerServing()
+    {
+        var mieru = MieruConfiguration.ValidateIfAvailable(Device())!;
+        var web = new JsonSerializerOptions(JsonSerializerDefaults.Web);
+        File.WriteAllText(Path.Combine(broker.State, "runtime-error"), "ERROR|dial_probe|refused|3|1500");
+        try
+        {
+            await using (var pipe = new NamedPipeClientStream(".", "RalvobexTunnelBroker.v2", PipeDirection.InOut))
+            {
+                await pipe.ConnectAsync(2000);
+                await pipe.WriteAsync(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { protocolVersion = 2, operation = "connect", transport = "mieru-3", configurationRevision = mieru.ConfigurationRevision, proxyMode = "global",
+                    profileRevision = mieru.Profile.ProfileRevision, configuration = JsonSerializer.Serialize(new { mieru.ConfigurationRevision, mieru.RoutingRevision, mieru.Profile }, web) }, web) + "\n"));
+            }
+
+            Assert.Equal(TunnelRuntimeStatus.Disconnected, (await tunnel.GetSnapshotAsync().WaitAsync(TimeSpan.FromSeconds(10))).Status);
+        }
+        finally
+        {
+            File.Delete(Path.Combine(broker.State, "runtime-error"));
+        }
+    }
 }
