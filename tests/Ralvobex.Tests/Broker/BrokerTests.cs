@@ -57,11 +57,17 @@ public class BrokerTests(BrokerProcess broker)
 
     private string? StateFile(params string[] path) => File.Exists(Path.Combine([broker.State, .. path])) ? File.ReadAllText(Path.Combine([broker.State, .. path])).Trim() : null;
 
-    private static async Task<string> RawAsync(object request)
+    private static async Task<NamedPipeClientStream> SentAsync(object request)
     {
-        await using var pipe = new NamedPipeClientStream(".", "RalvobexTunnelBroker.v2", PipeDirection.InOut);
+        var pipe = new NamedPipeClientStream(".", "RalvobexTunnelBroker.v2", PipeDirection.InOut);
         await pipe.ConnectAsync(2000);
         await pipe.WriteAsync(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(request, new JsonSerializerOptions(JsonSerializerDefaults.Web)) + "\n"));
+        return pipe;
+    }
+
+    private static async Task<string> RawAsync(object request)
+    {
+        await using var pipe = await SentAsync(request);
         var response = JsonDocument.Parse(await new StreamReader(pipe).ReadLineAsync() ?? "{}").RootElement;
         Assert.False(response.GetProperty("success").GetBoolean());
         return response.GetProperty("error").GetString()!;
@@ -211,16 +217,12 @@ public class BrokerTests(BrokerProcess broker)
     public async Task ARefusalTheClientNoLongerWaitsForLeavesTheBrokerServing()
     {
         var mieru = MieruConfiguration.ValidateIfAvailable(Device())!;
-        var web = new JsonSerializerOptions(JsonSerializerDefaults.Web);
         File.WriteAllText(Path.Combine(broker.State, "runtime-error"), "ERROR|dial_probe|refused|3|1500");
         try
         {
-            await using (var pipe = new NamedPipeClientStream(".", "RalvobexTunnelBroker.v2", PipeDirection.InOut))
-            {
-                await pipe.ConnectAsync(2000);
-                await pipe.WriteAsync(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { protocolVersion = 2, operation = "connect", transport = "mieru-3", configurationRevision = mieru.ConfigurationRevision, proxyMode = "global",
-                    profileRevision = mieru.Profile.ProfileRevision, configuration = JsonSerializer.Serialize(new { mieru.ConfigurationRevision, mieru.RoutingRevision, mieru.Profile }, web) }, web) + "\n"));
-            }
+            // The client closes without reading the answer.
+            await (await SentAsync(new { protocolVersion = 2, operation = "connect", transport = "mieru-3", configurationRevision = mieru.ConfigurationRevision, proxyMode = "global", profileRevision = mieru.Profile.ProfileRevision,
+                configuration = JsonSerializer.Serialize(new { mieru.ConfigurationRevision, mieru.RoutingRevision, mieru.Profile }, new JsonSerializerOptions(JsonSerializerDefaults.Web)) })).DisposeAsync();
 
             Assert.Equal(TunnelRuntimeStatus.Disconnected, (await tunnel.GetSnapshotAsync().WaitAsync(TimeSpan.FromSeconds(10))).Status);
         }
